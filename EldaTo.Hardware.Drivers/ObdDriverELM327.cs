@@ -17,8 +17,7 @@ namespace EldaTo.Hardware.Drivers
         public string Message { get; private set; }
     }
 
-    // ELM327 adapter on a serial port: the port traffic runs on one worker thread, and events are
-    // raised through the SynchronizationContext that the driver was created on.
+    // Port traffic runs on one worker thread; events come through the creator's SynchronizationContext.
     public class ObdDriverELM327
     {
         public enum States { Disconnected, Detected, Connected }
@@ -167,8 +166,7 @@ namespace EldaTo.Hardware.Drivers
             DiagSupport = bits(d[1] & 7, 3) + " " + bits(d[2], 8);
             DiagStatus = bits(d[1] >> 4 & 7, 3) + " " + bits(d[3], 8);
 
-            // CAN: 43, a count and the pairs, maybe in frames "0: ..." after a byte count line;
-            // older protocols: lines of 43 and three pairs padded with 00 00.
+            // CAN: 43, count, pairs (maybe in frames "0: ..."); else lines of 43 and three pairs.
             var b = new List<byte>();
             foreach (string l in send("03").Where(l => l.Length > 3))
             {
