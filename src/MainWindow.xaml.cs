@@ -143,10 +143,7 @@ namespace WelraZo
             drv.EraseDTCs();
         }
 
-        /// <summary>
-        /// Wired to the Clear log button; it only empties the log.
-        /// </summary>
-        private void btnLaunchAutoPin_Click(object sender, RoutedEventArgs e)
+        private void btnClearLog_Click(object sender, RoutedEventArgs e)
         {
             tbLog.Clear();
         }
