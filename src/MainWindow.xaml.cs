@@ -4,8 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using EldaTo.Hardware.Drivers;
 using System.IO.Ports;
-using System.Windows.Threading;
-using System.Windows.Media.Animation;
 
 namespace WelraZo
 {
@@ -31,7 +29,7 @@ namespace WelraZo
             cbPort.Items.Add("AUTO");
             cbPort.SelectedIndex = 1;
 
-            foreach (string s in (from x in SerialPort.GetPortNames() orderby (x) select (x)).ToList())
+            foreach (string s in from x in SerialPort.GetPortNames() orderby x select x)
                 cbPort.Items.Add(s);
             // The first two entries are fixed, so index 2 is the first detected port; it pre-fills
             // the typed box only when at least one port was found.
