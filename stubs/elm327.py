@@ -19,7 +19,7 @@ if os.path.lexists(args.link):
 os.symlink(os.ttyname(slave), args.link)
 print(args.link, flush=True)
 
-codes = list(args.dtc)
+codes = args.dtc
 exists_b, exists_c = 0b111, 0x65  # readiness monitors the car has
 todo_b, todo_d = 0b001, 0x21  # of those, the ones whose test is not complete
 mode, searched = {'E': True, 'L': False}, False  # echo and line feeds
@@ -52,9 +52,8 @@ def answer(cmd):
         at = cmd[2:]
         if at == 'Z':
             mode['E'], mode['L'], searched = True, False, False
-        if at in ('Z', 'I'):
             return ['ELM327 v1.5']
-        if at[:1] in ('E', 'L', 'H') and at[1:] in ('0', '1'):
+        if at[:1] in ('E', 'L') and at[1:] in ('0', '1'):
             mode[at[0]] = at[1] == '1'
             return ['OK']
         if at == 'SP0':

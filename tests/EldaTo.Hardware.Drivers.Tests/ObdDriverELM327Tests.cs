@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using EldaTo.Hardware.Drivers;
 using Xunit;
 using States = EldaTo.Hardware.Drivers.ObdDriverELM327.States;
 
